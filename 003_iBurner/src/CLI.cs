@@ -10,9 +10,8 @@ using System.ComponentModel;
 using System.Windows.Forms;
 
 using I2C_Programmer;
-using GALSAREN.iPort;
+using MCC.iPort;
 
-using ASCIIiPortLibrary;
 using Membuffer;
 using EEPROMLibrary;
 
@@ -30,7 +29,7 @@ namespace iBurner
 		int port = 1;
 		string host_adapter_address = "7E";
 		string eeprom_base_address = "A0";
-		iPortAFM.BaudRateValue serial_link_speed = iPortAFM.BaudRateValue.BAUD_19k2; // default
+		iPortAFM.BaudRateValue serial_link_speed = iPortAFM.BaudRateValue.BAUD_19200; // default
 		int retry = 5;
 		/// <summary>
 		/// Set only by the EEPROM command. Every device operation passes it to the programmer, so
@@ -447,13 +446,13 @@ namespace iBurner
 					// Only these three exact strings are accepted. For example, "19200" is
 					// rejected.
 					if (baud == "19.2") {
-					serial_link_speed = iPortAFM.BaudRateValue.BAUD_19k2;
+					serial_link_speed = iPortAFM.BaudRateValue.BAUD_19200;
 					}
 					else if (baud == "57.6") {
-						serial_link_speed = iPortAFM.BaudRateValue.BAUD_57k6;
+						serial_link_speed = iPortAFM.BaudRateValue.BAUD_57600;
 					}
 					else if (baud == "115.2") {
-						serial_link_speed = iPortAFM.BaudRateValue.BAUD_115k2;
+						serial_link_speed = iPortAFM.BaudRateValue.BAUD_115200;
 					}
 					else {
 						s = error_intro + "ERROR - Invalid Baud Rate Argument Value [" + baud + "] (19.2, 57.6, 115.2).";
@@ -644,13 +643,13 @@ namespace iBurner
 						s = ((string) S.Pop()).ToLower();
 						fname = (string) S.Pop();
 						if (s == "bin") {
-							ff = FileHandling.SupportedFileFormats.BIN;
+							ff = FileHandling.SupportedFileFormats.Binary;
 						}
 						else if (s == "hex") {
-							ff = FileHandling.SupportedFileFormats.IHEX32;
+							ff = FileHandling.SupportedFileFormats.IntelHex;
 						}
 						else if (s == "s19") {
-							ff = FileHandling.SupportedFileFormats.S19;
+							ff = FileHandling.SupportedFileFormats.MotorolaS19;
 						}
 						else {
 							s = error_intro + "ERROR - Invalid File Format Argument.";
@@ -671,43 +670,43 @@ namespace iBurner
 						else {
 							s_error = "Unable to process file";
 							switch (FileHandling.LastError) {
-								case FileHandling.ErrorValues.ERROR_BIN_FILE_DOES_NOT_EXIST:
+								case FileHandling.ErrorValues.FileNotFound:
 									s_error = "File Not Found.";
 									break;
-								case FileHandling.ErrorValues.ERROR_BIN_FILE_CANNOT_BE_OPENED:
+								case FileHandling.ErrorValues.ErrorOpeningFile:
 									s_error = "Cannot Open File.";
 									break;
-								case FileHandling.ErrorValues.ERROR_BIN_FILE_FAULTY_READ:
+								case FileHandling.ErrorValues.ErrorReadingFile:
 									s_error = "Cannot Read File.";
 									break;
-								case FileHandling.ErrorValues.ERROR_BIN_FILE_EXCEEDS_BUFFER_MEMORY:
+								case FileHandling.ErrorValues.InvalidMemoryRange:
 									s_error = "Buffer Memory Range Violation.";
 									break;
-								case FileHandling.ErrorValues.ERROR_BIN_FILE_EXCEEDS_FILE_EOF:
+								case FileHandling.ErrorValues.NotEnoughSpace:
 									s_error = "File Exceeds Buffer Size.";
 									break;
-								case FileHandling.ErrorValues.ERROR_HEX_FILE_FAULTY_CHECKSUM:
+								case FileHandling.ErrorValues.BadHexFile_BadChecksumOnRecord:
 									s_error = "Invalid File Checksum Detected.";
 									break;
-								case FileHandling.ErrorValues.ERROR_HEX_FILE_FAULTY_RECORD_TYPE:
+								case FileHandling.ErrorValues.BadHexFile_InvalidRecord:
 									s_error = "Invalid File Record Found.";
 									break;
-								case FileHandling.ErrorValues.ERROR_HEX_FILE_INCOMPLETE_LAST_LINE:
+								case FileHandling.ErrorValues.BadHexFile_NoEndOfFileRecord:
 									s_error = "Incomplete File Record Found.";
 									break;
-								case FileHandling.ErrorValues.ERROR_HEX_FILE_RECORD_OVERLAPS:
+								case FileHandling.ErrorValues.BadHexFile_OverlappingRecords:
 									s_error = "Overlapping File Record Found.";
 									break;
-								case FileHandling.ErrorValues.ERROR_S19_FILE_FAULTY_CHECKSUM:
+								case FileHandling.ErrorValues.BadS19File_BadChecksumOnRecord:
 									s_error = "Invalid File Checksum Detected.";
 									break;
-								case FileHandling.ErrorValues.ERROR_S19_FILE_FAULTY_RECORD_TYPE:
+								case FileHandling.ErrorValues.BadS19File_InvalidRecord:
 									s_error = "Invalid File Record Found.";
 									break;
-								case FileHandling.ErrorValues.ERROR_S19_FILE_INCOMPLETE_LAST_LINE:
+								case FileHandling.ErrorValues.BadS19File_NoEndOfFileRecord:
 									s_error = "Incomplete File Record Found.";
 									break;
-								case FileHandling.ErrorValues.ERROR_S19_FILE_RECORD_OVERLAPS:
+								case FileHandling.ErrorValues.BadS19File_OverlappingRecords:
 									s_error = "Overlapping File Record Found.";
 									break;
 							}
@@ -910,7 +909,7 @@ namespace iBurner
 								serial_link_speed,
 								0,
 								iBurner.Program.B.Count-1, // stop address
-								EEPROMProgrammer.EEPROMOperation.Verify,
+								EEPROMProgrammer.EEPROMOperation.Compare,
 								retry,
 								Program.B
 								);
@@ -1308,9 +1307,9 @@ namespace iBurner
 		
 		void EEPROM_OperationComplete(I2C_Programmer.EEPROMProgrammer sender)
 		{
-			// A Completed result pushes true. Any other result pushes false, and the command then
+			// A Succeeded result pushes true. Any other result pushes false, and the command then
 			// reports failure.
-			if (sender.Result == EEPROMProgrammer.OperationResult.Completed)
+			if (sender.Result == EEPROMProgrammer.OperationResult.Succeeded)
 				S.Push(true);
 			else 
 				S.Push(false);

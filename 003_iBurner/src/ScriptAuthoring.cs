@@ -1,5 +1,5 @@
 using System;
-using GALSAREN.iPort;
+using MCC.iPort;
 using Membuffer;
 
 namespace iBurner
@@ -70,16 +70,16 @@ namespace iBurner
 			s += filename + Environment.NewLine;
 			switch (filetype)
 			{
-				case FileHandling.SupportedFileFormats.BINARY:
+				case FileHandling.SupportedFileFormats.Binary:
 					s += "bin" + Environment.NewLine;
 					break;
-				case FileHandling.SupportedFileFormats.HEX:
+				case FileHandling.SupportedFileFormats.IntelHex:
 					s += "hex" + Environment.NewLine;
 					break;
-				case FileHandling.SupportedFileFormats.SREC:
+				case FileHandling.SupportedFileFormats.MotorolaS19:
 					s += "s19" + Environment.NewLine;
 					break;
-				// Any format not listed is loaded as binary, the same as BINARY.
+				// Any format not listed is loaded as binary, the same as Binary.
 				default:
 					s += "bin" + Environment.NewLine;
 					break;
