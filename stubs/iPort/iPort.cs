@@ -94,12 +94,16 @@ namespace MCC.iPort
                 lock (bus)
                 {
                     foreach (byte[] w in e.writes)
+                    {
+                        int start = WordAddress(w, width) - width;
                         for (int i = width; i < w.Length; i++)
-                            e.cells[WordAddress(w, width) + i - width] = w[i];
+                            e.cells[start + i] = w[i];
+                    }
                     e.writes.Clear();
+                    int from = WordAddress(wordAddress, width);
                     rx = new byte[rxCount];
                     for (int i = 0; i < rxCount; i++)
-                        if (!e.cells.TryGetValue(WordAddress(wordAddress, width) + i, out rx[i]))
+                        if (!e.cells.TryGetValue(from + i, out rx[i]))
                             rx[i] = 0xFF;
                 }
             }
