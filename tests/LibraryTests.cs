@@ -103,6 +103,21 @@ namespace Tests
 			Assert.Equal(ErrorValues.CannotSaveFile, D.LastError);
 		}
 
+		[Fact]
+		public void CommentsInsideAManufacturerAreNoChips()
+		{
+			string file = Path.GetTempFileName();
+			File.WriteAllText(file, "<DeviceLibrary><manufacturer id=\"Example\"><!-- note --><chip id=\"24X02\" size=\"2 kbit\" banks=\"1\" pagesize=\"8 byte\""
+				+ " addresswidth=\"1 byte\" byteordering=\"MSB, LSB\" maximumspeed=\"400 khz\"/></manufacturer></DeviceLibrary>");
+			DeviceLibrary commented = new DeviceLibrary();
+			Assert.True(commented.Load(file));
+			Assert.Equal(new[] { "", "24X02" }, commented.GetChips("Example"));
+			Assert.Equal(256, commented.GetChip_Numerical("Example", "24X02").size_total);
+			DeviceLibrary D = new DeviceLibrary();
+			D.Merge(commented, false);
+			Assert.Equal(new[] { "24X02" }, D.GetChips("Example"));
+		}
+
 		[Theory]
 		[InlineData("2 kbit", 256)]
 		[InlineData("1 mbit", 131072)]
@@ -150,6 +165,21 @@ namespace Tests
 			Assert.True(FileHandling.LoadFile(loaded, file, format, 100));
 			Assert.Equal(B.GetRange(0, 300).ToArray(), loaded.GetRange(100, 300).ToArray());
 			Assert.Equal((byte)0xFF, loaded[99]);
+		}
+
+		[Theory]
+		[InlineData(FileHandling.SupportedFileFormats.MotorolaS19, "S20800011001020304DC\nS804000000FB")]
+		[InlineData(FileHandling.SupportedFileFormats.MotorolaS19, "S3090000011001020304DB\nS70500000000FA")]
+		[InlineData(FileHandling.SupportedFileFormats.IntelHex, ":020000040000FA\n:0401100001020304E1\n:0400000500000100F6\n:00000001FF")]
+		[InlineData(FileHandling.SupportedFileFormats.IntelHex, ":020000020010EC\n:0400100001020304E2\n:0400000300000100F8\n:00000001FF")]
+		public void AddressAndEndRecordsOfEachWidthLoad(FileHandling.SupportedFileFormats format, string content)
+		{
+			string file = Path.GetTempFileName();
+			File.WriteAllText(file, content);
+			ArrayList B = Buffer(0x200, 0xFF);
+			Assert.True(FileHandling.LoadFile(B, file, format, 0));
+			Assert.Equal(new object[] { (byte)0xFF, (byte)1, (byte)2, (byte)3, (byte)4, (byte)0xFF }, B.GetRange(0x10F, 6).ToArray());
+			Assert.Equal(0x200 - 4, B.Cast<byte>().Count(b => b == 0xFF));
 		}
 
 		[Theory]
@@ -241,13 +271,14 @@ namespace Tests
 			return D.GetChip_Numerical("Atmel", "24C02");
 		}
 
-		static EEPROMProgrammer Run(string chip, EEPROMProgrammer.EEPROMOperation op, ArrayList buffer, Action<EEPROMProgrammer, string> interrupted = null)
+		static EEPROMProgrammer Run(string chip, EEPROMProgrammer.EEPROMOperation op, ArrayList buffer, Action<EEPROMProgrammer, string> interrupted = null, int start = 0, System.Collections.Generic.List<string> log = null)
 		{
 			ManualResetEvent done = new ManualResetEvent(false);
-			EEPROMProgrammer P = new EEPROMProgrammer("test", 1, "7E", chip, Chip24C02(), iPortAFM.BaudRateValue.BAUD_115200, 0, 0x1F, op, 2, buffer);
+			EEPROMProgrammer P = new EEPROMProgrammer("test", 1, "7E", chip, Chip24C02(), iPortAFM.BaudRateValue.BAUD_115200, start, 0x1F, op, 2, buffer);
 			P.OperationComplete += delegate { done.Set(); };
 			P.OperationDidNotComplete += delegate { done.Set(); };
 			P.OperationInterrupted += (sender, text) => interrupted(sender, text);
+			P.Log += (sender, text) => { if (log != null) log.Add(text); };
 			P.Main();
 			Assert.True(done.WaitOne(10000));
 			P.EndOperation();
@@ -263,6 +294,17 @@ namespace Tests
 			Assert.Equal(EEPROMProgrammer.OperationResult.Succeeded, Run("A8", EEPROMProgrammer.EEPROMOperation.Read, read).Result);
 			Assert.Equal(image.GetRange(0, 32).ToArray(), read.GetRange(0, 32).ToArray());
 			Assert.Null(read[32]);
+		}
+
+		[Theory]
+		[InlineData(EEPROMProgrammer.EEPROMOperation.Program, "Writing 5 bytes to 0x13", "Writing 8 bytes to 0x18")]
+		[InlineData(EEPROMProgrammer.EEPROMOperation.Erase, "Erasing 5 bytes at 0x13", "Erasing 8 bytes at 0x18")]
+		public void WritesFromMidPageEndAtThePageEnd(EEPROMProgrammer.EEPROMOperation op, string first, string second)
+		{
+			var lines = new System.Collections.Generic.List<string>();
+			ArrayList image = new ArrayList(Enumerable.Range(0, 256).Select(i => (object)(byte)i).ToArray());
+			Assert.Equal(EEPROMProgrammer.OperationResult.Succeeded, Run("A6", op, image, null, 0x13, lines).Result);
+			Assert.Equal(new[] { first + " (in bank at A6)", second + " (in bank at A6)" }, lines.Where(l => l.Contains(" bytes ")).ToArray());
 		}
 
 		[Fact]

@@ -39,12 +39,12 @@ namespace EEPROMLibrary
 		private ErrorValues LastError_value;
 		
 		/// <summary>
-		/// Returns an empty string when the attribute is absent, so a missing id never matches a
-		/// non-empty search value.
+		/// Returns an empty string when the attribute is absent, or the node has no attributes at
+		/// all (a comment), so a missing id never matches a non-empty search value.
 		/// </summary>
 		private string GetAttribute(XmlNode N, string attribute)
 		{
-			for(int a=0; a<N.Attributes.Count; a++)
+			for(int a=0; N.Attributes!=null && a<N.Attributes.Count; a++)
 			{
 				if(N.Attributes[a].Name==attribute)
 				{
@@ -279,6 +279,11 @@ namespace EEPROMLibrary
 			r.byteordering="MSB, LSB";
 			r.maxspeed="100 kHz";
 			
+			if(X==null)
+			{
+				return r;
+			}
+			
 			XmlNodeList L=X.GetElementsByTagName("manufacturer");
 			for(int a=0; a<L.Count; a++)
 			{
@@ -309,6 +314,11 @@ namespace EEPROMLibrary
 		
 		public void RemoveChip(string manufacturer, string chip)
 		{
+			if(X==null)
+			{
+				return;
+			}
+			
 			XmlNodeList L=X.GetElementsByTagName("manufacturer");
 			for(int a=0; a<L.Count; a++)
 			{
@@ -452,6 +462,11 @@ namespace EEPROMLibrary
 				string[] chips=D.GetChips(manufacturers[a]);
 				for(int b=0; b<chips.Length; b++)
 				{
+					// A comment under a manufacturer shows up as an empty id and is no chip.
+					if(chips[b]=="")
+					{
+						continue;
+					}
 					TextualDeviceDescription chip=D.GetChip_Textual(manufacturers[a], chips[b]);
 					this.AddChip(manufacturers[a], chips[b], chip, overwrite);
 				}

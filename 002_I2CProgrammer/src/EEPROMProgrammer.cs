@@ -217,10 +217,11 @@ namespace I2C_Programmer
                 ResolveAddress(linear_current_addr, ref buf, ref chip_addr);
 
                 int i = linear_current_addr;
-                // Copies at most one device page, stopping early at linear_stop_addr, so the final
-                // chunk may be short. For example, with size_page 16, current 0x30 and stop 0x35,
-                // this copies 6 bytes.
-                while (i < (linear_current_addr + device.size_page) && i <= linear_stop_addr)
+                // Copies up to the end of the current device page, stopping early at
+                // linear_stop_addr, so the first and final chunks may be short. For example, with
+                // size_page 16, current 0x30 and stop 0x35, this copies 6 bytes; with current 0x13
+                // it copies 13 bytes, up to 0x1F.
+                while (i < (linear_current_addr + device.size_page - linear_current_addr % device.size_page) && i <= linear_stop_addr)
                 {
                     // Data bytes follow the word-address bytes that ResolveAddress put at the
                     // front of buf. The buffer element at index i must be a boxed byte, because
@@ -237,8 +238,8 @@ namespace I2C_Programmer
             }
             else if (this.operation == EEPROMProgrammer.EEPROMOperation.Erase)
             {
-                // write 0xFF to page
-                last_byte_count = device.size_page;
+                // write 0xFF to the rest of the page
+                last_byte_count = device.size_page - linear_current_addr % device.size_page;
                 // This clamps the last chunk to end exactly at linear_stop_addr, which is
                 // inclusive. For example, with size_page 64, current 0x1F0 and stop 0x1FF, it
                 // erases 16 bytes.
@@ -559,6 +560,11 @@ namespace I2C_Programmer
                     writeLog("Adapter reports a receive buffer overflow.");
                     HandleFailedOperation();
                     break;
+                case MCC.iPort.iPortAI.AdapterEventCodes.FailedCommand_RXD_NOT_REQUESTED:
+                case MCC.iPort.iPortAI.AdapterEventCodes.FailedCommand_TXD_NOT_REQUESTED:
+                    writeLog("Adapter reports that a data transfer was not requested.");
+                    HandleFailedOperation();
+                    break;
                 case MCC.iPort.iPortAI.AdapterEventCodes.InvalidOperation_INACTIVE:
                     writeLog("Adapter is not responding.");
                     break;
@@ -568,10 +574,6 @@ namespace I2C_Programmer
                 case MCC.iPort.iPortAI.AdapterEventCodes.Master_Tx:
                 case MCC.iPort.iPortAI.AdapterEventCodes.Master_Rx:
                 case MCC.iPort.iPortAI.AdapterEventCodes.Master_TxRx:
-                // These two failed-command codes are counted as a successful transfer and advance
-                // the address like one.
-                case MCC.iPort.iPortAI.AdapterEventCodes.FailedCommand_RXD_NOT_REQUESTED:
-                case MCC.iPort.iPortAI.AdapterEventCodes.FailedCommand_TXD_NOT_REQUESTED:
                     // A success clears the retry count, so max_fail_count limits consecutive
                     // failures per chunk, not the total for the run.
                     current_fail_count = 0;

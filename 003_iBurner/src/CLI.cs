@@ -51,7 +51,7 @@ namespace iBurner
 		bool ManagedMode;
 		/// <summary>
 		/// Set only after PROGRAMWSN stamps the buffer. The completion handler then advances and
-		/// saves the serial number, and every outcome handler clears it.
+		/// saves the serial number after a successful run, and every outcome handler clears it.
 		/// </summary>
 		bool writeSN = false;
 		SerialNumberFile SNF;
@@ -767,8 +767,8 @@ namespace iBurner
 						DP.ConfigureProgressMonitor += new I2C_Programmer.EEPROMProgrammer.ConfigureProgressMonitorHandler(P_ConfigureProgressMonitor);
 						DP.UpdateProgressMonitor += new I2C_Programmer.EEPROMProgrammer.UpdateProgressMonitorHandler(P_UpdateProgressMonitor);
 						Thread EEPROM_DownloadThread = new Thread(new ThreadStart(DP.Main));
-						EEPROM_DownloadThread.Start();
 						Operating = true;
+						EEPROM_DownloadThread.Start();
 						// Busy-waits in 100 ms steps until an outcome handler has run.
 						while(Operating){
 							Thread.Sleep(100);
@@ -846,8 +846,8 @@ namespace iBurner
 						DP.ConfigureProgressMonitor += new I2C_Programmer.EEPROMProgrammer.ConfigureProgressMonitorHandler(P_ConfigureProgressMonitor);
 						DP.UpdateProgressMonitor += new I2C_Programmer.EEPROMProgrammer.UpdateProgressMonitorHandler(P_UpdateProgressMonitor);
 						Thread EEPROM_DownloadThread = new Thread(new ThreadStart(DP.Main));
-						EEPROM_DownloadThread.Start();
 						Operating = true;
+						EEPROM_DownloadThread.Start();
 						while(Operating){
 							Thread.Sleep(100);
 						}
@@ -920,8 +920,8 @@ namespace iBurner
 						DP.ConfigureProgressMonitor += new I2C_Programmer.EEPROMProgrammer.ConfigureProgressMonitorHandler(P_ConfigureProgressMonitor);
 						DP.UpdateProgressMonitor += new I2C_Programmer.EEPROMProgrammer.UpdateProgressMonitorHandler(P_UpdateProgressMonitor);
 						Thread EEPROM_DownloadThread = new Thread(new ThreadStart(DP.Main));
-						EEPROM_DownloadThread.Start();
 						Operating = true;
+						EEPROM_DownloadThread.Start();
 						while(Operating){
 							Thread.Sleep(100);
 						}
@@ -1029,8 +1029,8 @@ namespace iBurner
 						DP.ConfigureProgressMonitor += new I2C_Programmer.EEPROMProgrammer.ConfigureProgressMonitorHandler(P_ConfigureProgressMonitor);
 						DP.UpdateProgressMonitor += new I2C_Programmer.EEPROMProgrammer.UpdateProgressMonitorHandler(P_UpdateProgressMonitor);
 						Thread EEPROM_DownloadThread = new Thread(new ThreadStart(DP.Main));
-						EEPROM_DownloadThread.Start();
 						Operating = true;
+						EEPROM_DownloadThread.Start();
 						while(Operating){
 							Thread.Sleep(100);
 						}
@@ -1124,9 +1124,9 @@ namespace iBurner
 						s = error_intro + "Writing serial number [" + SNF.SN + "] to Buffer at [0x" + SNF.Address.ToString("X") + "]";
 						Console.WriteLine(s);
 						LogManager.LogManager.Log("SCRIPT." + linenumber, s);
-						// This requires Address + Size < Count. For example, with Count 256,
-						// Address 250 and Size 6, the sum is 256 and the number is rejected.
-						if (SNF.Address+SNF.Size>=iBurner.Program.B.Count) {
+						// This requires Address + Size <= Count. For example, with Count 256,
+						// Address 250 and Size 6, the number ends on the last buffer byte.
+						if (SNF.Address+SNF.Size>iBurner.Program.B.Count) {
 							s = error_intro + "ERROR - Serial number does not fit in the buffer.";
 							Console.WriteLine(s);
 							LogManager.LogManager.Log("SCRIPT." + linenumber, s);
@@ -1180,8 +1180,8 @@ namespace iBurner
 						DP.ConfigureProgressMonitor += new I2C_Programmer.EEPROMProgrammer.ConfigureProgressMonitorHandler(P_ConfigureProgressMonitor);
 						DP.UpdateProgressMonitor += new I2C_Programmer.EEPROMProgrammer.UpdateProgressMonitorHandler(P_UpdateProgressMonitor);
 						Thread EEPROM_DownloadThread = new Thread(new ThreadStart(DP.Main));
-						EEPROM_DownloadThread.Start();
 						Operating = true;
+						EEPROM_DownloadThread.Start();
 						while(Operating){
 							Thread.Sleep(100);
 						}
@@ -1314,9 +1314,9 @@ namespace iBurner
 			else 
 				S.Push(false);
 			sender.EndOperation();
-			// Advances and saves the serial number whenever this event fires after a PROGRAMWSN
-			// stamp, so the next run stamps the following number.
-			if (writeSN)
+			// Advances and saves the serial number when a PROGRAMWSN run succeeded, so the next
+			// run stamps the following number.
+			if (writeSN && sender.Result == EEPROMProgrammer.OperationResult.Succeeded)
 			{
 				SNF.Increment();
 				SNF.Write();

@@ -45,15 +45,18 @@ namespace LogManager
             // The path is joined by plain concatenation, so it must end with a directory
             // separator.
             string filename = path + "sanitycheck.tmp";
+            StreamWriter test = null;
             try
             {
-                StreamWriter test = new StreamWriter(filename, false);
+                test = new StreamWriter(filename, false);
                 test.WriteLine("Testing sanity of log file directory...");
                 test.Close();
                 File.Delete(filename);
             }
             catch
             {
+                if (test != null)
+                    try { test.Close(); } catch { }
                 return false;
             }
 
@@ -98,6 +101,8 @@ namespace LogManager
             }
             catch
             {
+                if (logfile != null)
+                    try { logfile.Close(); } catch { }
                 Console.WriteLine("Error logging data to \"" + supposed_filename + "\".");
             }
             hold_oldlog = false;

@@ -370,30 +370,38 @@ namespace Membuffer
 
 			// now we need to process all the records.  
 			// while processing, we need to verify none overlap, and none exceed buffer size
+			int base_address = 0;
 			for(int i = 0; i < hex_records.Count; i++)
 			{
 				// keep track of overlaps here, with "null" as "never written to"
 
 				// grab one of the parsed records
 				HexRecord HR = (HexRecord)hex_records[i];
+
+				// extended segment (2) and extended linear (4) address records set the base of the
+				// data records after them; only data records (0) go into the buffer
+				if((HR.type == 2 || HR.type == 4) && HR.length == 2)
+					base_address = ((HR.data[0] << 8) | HR.data[1]) << (HR.type == 2 ? 4 : 16);
+				if(HR.type != 0)
+					continue;
 				
 				// loop over its data
 				for(int j = 0; j < HR.length; j++)
 				{
 					// ensure the data fits
-					if(HR.address + offset + j >= Buffer.Count)
+					if(base_address + HR.address + offset + j >= Buffer.Count)
 					{
 						LastError_value = ErrorValues.NotEnoughSpace;
 						return false;
 					}
 					// check for overlap
-					if(tmp[HR.address + offset + j] != null)
+					if(tmp[base_address + HR.address + offset + j] != null)
 					{
 						LastError_value = ErrorValues.BadHexFile_OverlappingRecords;
 						return false;
 					}
 					// if it made it through the checks, write it into the dest now & continue
-					tmp[HR.address + offset + j] = HR.data[j];
+					tmp[base_address + HR.address + offset + j] = HR.data[j];
 				}
 			}
 
@@ -426,8 +434,8 @@ namespace Membuffer
 			int addr = address_start;
 			while(addr <= address_stop)
 			{
-				// if a null is encountered, this source range is invalid to save
-				if(Buffer[addr] == null)
+				// if a null or the buffer end is encountered, this source range is invalid to save
+				if(addr >= Buffer.Count || Buffer[addr] == null)
 				{
 					// close and delete bogus file
 					tw.Close();
@@ -447,15 +455,15 @@ namespace Membuffer
 				string data = "";
 				int i;
 				// At most 255 data bytes per record, the largest a one-byte count holds. The loop
-				// stops early at the range end or at a null cell, and the next pass then finds
-				// that null and aborts the save.
+				// stops early at the range end, at a null cell or at the buffer end, and the next
+				// pass then finds that cell and aborts the save.
 				for(i = 0; i < 0xFF; i++)
 				{
 					// must break out if we hit the end of our area
 					if(i + addr > address_stop)
 						break;
-					// null is invalid, file can't be saved
-					if(Buffer[addr+i] == null)
+					// null or the buffer end is invalid, file can't be saved
+					if(addr+i >= Buffer.Count || Buffer[addr+i] == null)
 						break;
 					// save it in the string
 					data += IntToHex((byte)(Buffer[addr+i]), 2);
@@ -651,8 +659,8 @@ namespace Membuffer
 				if(SR.address > max_address)
 					max_address = SR.address;
 
-				// if we're at the end-or-file record, end the read loop
-				if(SR.type == 9)
+				// if we're at an end-or-file record (S9, S8 or S7 for 16, 24 or 32 bit addresses), end the read loop
+				if(SR.type >= 7 && SR.type <= 9)
 					break;
 
 				// verify checksum says it's ok
@@ -744,8 +752,8 @@ namespace Membuffer
 			int addr = address_start;
 			while(addr <= address_stop)
 			{
-				// if a null is encountered, this source range is invalid to save
-				if(Buffer[addr] == null)
+				// if a null or the buffer end is encountered, this source range is invalid to save
+				if(addr >= Buffer.Count || Buffer[addr] == null)
 				{
 					// close and delete bogus file
 					tw.Close();
@@ -771,8 +779,8 @@ namespace Membuffer
 					// must break out if we hit the end of our area
 					if(i + addr > address_stop)
 						break;
-					// null is invalid, file can't be saved
-					if(Buffer[addr+i] == null)
+					// null or the buffer end is invalid, file can't be saved
+					if(addr+i >= Buffer.Count || Buffer[addr+i] == null)
 						break;
 					// save it in the string
 					data += IntToHex((byte)(Buffer[addr+i]), 2);
