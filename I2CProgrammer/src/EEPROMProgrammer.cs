@@ -210,7 +210,7 @@ namespace I2C_Programmer
 
             // Each branch only starts one transfer and returns. The next chunk is driven by the
             // adapter's completion event, not by a loop here.
-            if ((int)this.operation == (int)EEPROMOperation.Program)
+            if (this.operation == EEPROMOperation.Program)
             {
                 byte[] buf = new byte[device.size_address + device.size_page];
                 short chip_addr = 0x0;
@@ -234,7 +234,7 @@ namespace I2C_Programmer
                 this.writeLog("Writing " + last_byte_count + " bytes to 0x" + IntToHex(linear_current_addr) + " (in bank at " + IntToHex(chip_addr) + ")");
                 // The length sent is the data count plus the address bytes, not buf.Length. The
                 // tail of buf past a short final chunk is left out.
-                this.P.MasterTx(Address, chip_addr, ref buf, (long) last_byte_count + device.size_address, true, timeout);
+                this.P.MasterTx(Address, chip_addr, ref buf, last_byte_count + device.size_address, true, timeout);
             }
             else if (this.operation == EEPROMProgrammer.EEPROMOperation.Erase)
             {
@@ -256,7 +256,7 @@ namespace I2C_Programmer
                     buf[i + device.size_address] = 0xFF;
 
                 this.writeLog("Erasing " + last_byte_count + " bytes at 0x" + IntToHex(linear_current_addr) + " (in bank at " + IntToHex(chip_addr) + ")");
-                this.P.MasterTx(Address, chip_addr, ref buf, (long) last_byte_count + device.size_address, true, timeout);
+                this.P.MasterTx(Address, chip_addr, ref buf, last_byte_count + device.size_address, true, timeout);
             }
             else if ((this.operation == EEPROMOperation.Read) ||
                 (this.operation == EEPROMOperation.Compare) ||
@@ -276,7 +276,7 @@ namespace I2C_Programmer
                 // A combined write-then-read sends the word address first, then reads
                 // last_byte_count bytes. The result arrives through HandleAdapterEvent, not as a
                 // return value.
-                this.P.MasterTxRx(Address, chip_addr, ref in_buf, (long)device.size_address, (long)last_byte_count, true, timeout);
+                this.P.MasterTxRx(Address, chip_addr, ref in_buf, device.size_address, last_byte_count, true, timeout);
             }
         }
 
@@ -304,14 +304,14 @@ namespace I2C_Programmer
         public void Main()
         {
             if (this.ConfigureProgressMonitor != null)
-                this.ConfigureProgressMonitor(this, (int)(this.linear_stop_addr - this.linear_start_addr));
+                this.ConfigureProgressMonitor(this, this.linear_stop_addr - this.linear_start_addr);
 
             // Open port
             this.writeLog("Connecting...");
             try {
                 // Success here only means the port opened. The operation itself begins when the
                 // adapter raises Ready.
-                P.Open(0, this.Port, this.BaudRate, 5000);
+                P.Open(0, this.Port, this.BaudRate, timeout);
             } catch {
                 // Any exception from Open is reported as a failed open and ends the run as
                 // DidNotComplete.
@@ -420,8 +420,7 @@ namespace I2C_Programmer
             {
                 for (int i = 0; i < device.size_address; i++)
                 {
-                    int b = ((w >> (8 * i)) & 0xFF);
-                    word_address[i] = (byte)(b);
+                    word_address[i] = (byte)((w >> (8 * i)) & 0xFF);
                 }
             }
             else
@@ -430,8 +429,7 @@ namespace I2C_Programmer
                 // address bytes yields 01 45.
                 for (int i = device.size_address - 1; i >= 0; i--)
                 {
-                    int b = ((w >> (8 * i)) & 0xFF);
-                    word_address[(device.size_address - 1) - i] = (byte)(b);
+                    word_address[(device.size_address - 1) - i] = (byte)((w >> (8 * i)) & 0xFF);
                 }
             }
 
@@ -582,7 +580,7 @@ namespace I2C_Programmer
                     // loops below rely on.
                     this.linear_current_addr += last_byte_count;
                     // Continue operation based on enumerated operation
-                    if ((int)this.operation == (int)EEPROMProgrammer.EEPROMOperation.Program)
+                    if (this.operation == EEPROMProgrammer.EEPROMOperation.Program)
                         StartOperation();
                     else if (this.operation == EEPROMProgrammer.EEPROMOperation.Erase)
                         StartOperation();
@@ -590,8 +588,7 @@ namespace I2C_Programmer
                     {
                         // Transfer bytes to buffer
                         byte[]	inbuf	= new byte[this.last_byte_count];
-                        int		count	= this.last_byte_count;
-                        P.GetMasterRxData(ref inbuf, (long) count);
+                        P.GetMasterRxData(ref inbuf, this.last_byte_count);
                         for (int i = 0; i < this.last_byte_count; i++)
                             buffer[(linear_current_addr - last_byte_count) + i] = inbuf[i];
 
@@ -601,8 +598,7 @@ namespace I2C_Programmer
                     {
                         // Read data again, compare with buffer
                         byte[] data_in  = new byte[last_byte_count];
-                        int    count    = this.last_byte_count;
-                        P.GetMasterRxData(ref data_in, (long) count);
+                        P.GetMasterRxData(ref data_in, this.last_byte_count);
 
                         for (int i = linear_current_addr - last_byte_count;
                             i < linear_current_addr;
@@ -610,7 +606,7 @@ namespace I2C_Programmer
                         {
                             // Only the first mismatch in a chunk is reported. The user's answer
                             // decides whether ContinueOperation resumes after it.
-                            if ((byte)buffer[i] != (byte)data_in[i - (linear_current_addr - last_byte_count)])
+                            if ((byte)buffer[i] != data_in[i - (linear_current_addr - last_byte_count)])
                             {
                                 last_offending_byte = i - (linear_current_addr - last_byte_count);
                                 this.R = EEPROMProgrammer.OperationResult.Failed;
@@ -629,8 +625,7 @@ namespace I2C_Programmer
                     {
                         // Read data again, compare with 0xFF
                         byte[] data_in = new byte[last_byte_count];
-                        int count = this.last_byte_count;
-                        P.GetMasterRxData(ref data_in, (long) count);
+                        P.GetMasterRxData(ref data_in, this.last_byte_count);
 
                         for (int i = linear_current_addr - last_byte_count; i < linear_current_addr; i++)
                         {
