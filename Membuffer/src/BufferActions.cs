@@ -212,15 +212,15 @@ namespace Membuffer
 			}
 
 			// The CRC starts at zero with no final XOR; an empty buffer returns 0.
-			ushort ndx = 0;
+			ushort crc = 0;
 			for (int idx = 0; idx < D.Count; idx++)
 			{
 				// Only the low byte of the running CRC is mixed with the input byte to choose the
 				// table entry.
-				value = (byte)(ndx ^ (byte)D[idx]);
-				ndx = (ushort)((ndx >> 8) ^ tbl[value]);
+				value = (byte)(crc ^ (byte)D[idx]);
+				crc = (ushort)((crc >> 8) ^ tbl[value]);
 			}
-			return ndx;
+			return crc;
 		}
 	}
 }

@@ -348,11 +348,11 @@ namespace Membuffer
 				for(int i = 1; i < line.Length-2; i+=2)
 					checksum += HexToInt(line.Substring(i,2));
 				ushort sum = (ushort)checksum;
-				byte msb = (byte)(sum % 256);
-				msb = (byte)(~msb + 1);
+				byte lsb = (byte)(sum % 256);
+				lsb = (byte)(~lsb + 1);
 				
 				// must perfectly match or this record is bad
-				if(msb != HR.checksum)
+				if(lsb != HR.checksum)
 				{
 					// close and fail
 					tr.Close();
@@ -366,7 +366,7 @@ namespace Membuffer
 			// create a tmp area to store the contents
 			ArrayList tmp = new ArrayList(Buffer.Count);
 			for(int i = 0; i < Buffer.Count; i++)
-				tmp.Add(null);;
+				tmp.Add(null);
 
 			// now we need to process all the records.  
 			// while processing, we need to verify none overlap, and none exceed buffer size
@@ -482,9 +482,9 @@ namespace Membuffer
 				checksum += HexToInt(address.Substring(0,2));
 				checksum += HexToInt(address.Substring(2,2));
 				ushort sum = (ushort)checksum;
-				byte msb = (byte)(sum % 256);
-				msb = (byte)(~msb + 1);
-				string csum = IntToHex(msb, 2);
+				byte lsb = (byte)(sum % 256);
+				lsb = (byte)(~lsb + 1);
+				string csum = IntToHex(lsb, 2);
 
 				// build a string out of them
 				string line = ":" + size + address + "00" + data + csum;
@@ -607,7 +607,7 @@ namespace Membuffer
 						// record mark start address starts at idx 4, but we need 4, 5, 6, 7
 						SR.address = HexToInt(line.Substring(4, 4));
 						
-						// record mark data starts at idx 8, but we need 8 through (HR.length)*2
+						// record mark data starts at idx 8, but we need 8 through (SR.length)*2
 						string data = line.Substring(8, SR.length * 2);
 						SR.data = new byte[SR.length];
 						for(int i = 0; i < SR.length; i++)
@@ -624,7 +624,7 @@ namespace Membuffer
 						// record mark start address starts at idx 4, but we need 4 through 9
 						SR.address = HexToInt(line.Substring(4, 6));
 
-						// record mark data starts at idx 10, but we need 10 through (HR.length)*2
+						// record mark data starts at idx 10, but we need 10 through (SR.length)*2
 						string data = line.Substring(10, SR.length * 2);
 						SR.data = new byte[SR.length];
 						for(int i = 0; i < SR.length; i++)
@@ -639,7 +639,7 @@ namespace Membuffer
 						// record mark start address starts at idx 4, but we need 4 through 11
 						SR.address = HexToInt(line.Substring(4, 8));
 						
-						// record mark data starts at idx 12, but we need 12 through (HR.length)*2
+						// record mark data starts at idx 12, but we need 12 through (SR.length)*2
 						string data = line.Substring(12, SR.length * 2);
 						SR.data = new byte[SR.length];
 						for(int i = 0; i < SR.length; i++)
@@ -673,11 +673,11 @@ namespace Membuffer
 					for(int i = 2; i < line.Length-2; i+=2)
 						checksum += HexToInt(line.Substring(i,2)); //add up all byte values, not counting checksum
 					ushort sum = (ushort)checksum;
-					byte msb = (byte)(sum % 256); //grab LSB
-					msb = (byte)~msb; //flip LSB
+					byte lsb = (byte)(sum % 256); //grab LSB
+					lsb = (byte)~lsb; //flip LSB
 				
 					// must perfectly match or this record is bad
-					if(msb != SR.checksum)
+					if(lsb != SR.checksum)
 					{
 						// close and fail
 						tr.Close();
@@ -692,7 +692,7 @@ namespace Membuffer
 			// create a tmp area to store the contents
 			ArrayList tmp = new ArrayList(Buffer.Count);
 			for(int i = 0; i < Buffer.Count; i++)
-				tmp.Add(null);;
+				tmp.Add(null);
 
 			// now we need to process all the records.  
 			// while processing, we need to verify none overlap, and none exceed buffer size
@@ -798,9 +798,9 @@ namespace Membuffer
 					checksum += HexToInt(check_me.Substring(j,2));
 
 				ushort sum = (ushort)checksum;
-				byte msb = (byte)(sum % 256);
-				msb = (byte)~msb;
-				string csum = IntToHex(msb, 2);
+				byte lsb = (byte)(sum % 256);
+				lsb = (byte)~lsb;
+				string csum = IntToHex(lsb, 2);
 
 				// build a string out of them
 				string line = "S3" + size + address + data + csum;
@@ -867,8 +867,7 @@ namespace Membuffer
 		{
 			// Throws FormatException on any non-hex character; the record parsers rely on this to
 			// reject bad lines.
-			int i = int.Parse(s, System.Globalization.NumberStyles.HexNumber);
-			return i;
+			return int.Parse(s, System.Globalization.NumberStyles.HexNumber);
 		}
 		// formats a complete Hex string for a number with the specified number of characters
 		static private string IntToHex(int d, int c)
