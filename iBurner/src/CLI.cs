@@ -305,13 +305,13 @@ namespace iBurner
 			string sPort, baud, haddress, eaddress, retry_arg;
 			sPort = baud = haddress = eaddress = retry_arg = "";
 			ConsoleKeyInfo ki;
-			string s, format, fname;
+			string s, load_address, fname;
 			UInt32 value;
 			FileHandling.SupportedFileFormats ff;
 			int startAtHere;
 			bool result;
 			string s_error;
-			int u1, u2;
+			int start_addr, stop_addr;
 			string s1, s2;
 			byte v = 0xff;
 			
@@ -636,10 +636,9 @@ namespace iBurner
 						return false;
 					}
 					try{
-						// Popped in reverse of the script order (path, format, address). So
-						// "format" here actually holds the hex load address, and s holds the
-						// format name.
-						format = (string) S.Pop();
+						// Popped in reverse of the script order (path, format, address): the hex
+						// load address first, then the format name into s, then the path.
+						load_address = (string) S.Pop();
 						s = ((string) S.Pop()).ToLower();
 						fname = (string) S.Pop();
 						if (s == "bin") {
@@ -660,7 +659,7 @@ namespace iBurner
 						}
 						// The hex text is the offset within the buffer. For example, "100" loads
 						// the image starting at buffer index 256.
-						startAtHere = Int32.Parse(format,System.Globalization.NumberStyles.HexNumber);
+						startAtHere = Int32.Parse(load_address,System.Globalization.NumberStyles.HexNumber);
 						result = FileHandling.LoadFile(iBurner.Program.B, fname, ff, startAtHere);
 						if (result) {
 							s = error_intro + "File Load SUCCESSFUL [" + fname + ", " + s + ", 0x" + String.Format("{0:X}", startAtHere) +"]";
@@ -982,23 +981,23 @@ namespace iBurner
 						// address comes next. Both are hex.
 						s1 = (string) S.Pop();
 						s2 = (string) S.Pop();
-						u1 = Int32.Parse(s2, System.Globalization.NumberStyles.HexNumber);
-						u2 = Int32.Parse(s1, System.Globalization.NumberStyles.HexNumber);
+						start_addr = Int32.Parse(s2, System.Globalization.NumberStyles.HexNumber);
+						stop_addr = Int32.Parse(s1, System.Globalization.NumberStyles.HexNumber);
 						// A stop address of (0x0000, 0x0000) means end of address space
-						if (u1==0 && u2==0)
-							u2 = eeprom.size_total - 1;
+						if (start_addr==0 && stop_addr==0)
+							stop_addr = eeprom.size_total - 1;
 						// Hex parsing into Int32 can yield negative values; "FFFFFFFF" gives -1.
-						// So the u1 < 0 test is reachable. The stop address must be below the
+						// So the start_addr < 0 test is reachable. The stop address must be below the
 						// buffer length.
-						if (u1 < 0 || u1 > u2 || u2 >= Program.B.Count) {
-							if (u1 < 0) {
-								s = error_intro + "ERROR - Invalid Start Address [0x" + String.Format("{0:X}", u1) + "].";
+						if (start_addr < 0 || start_addr > stop_addr || stop_addr >= Program.B.Count) {
+							if (start_addr < 0) {
+								s = error_intro + "ERROR - Invalid Start Address [0x" + String.Format("{0:X}", start_addr) + "].";
 							}
-							else if (u1 > u2) {
-								s = error_intro + "ERROR - Invalid Address Range [Start 0x" + String.Format("{0:X}", u1) + " > Stop 0x" + String.Format("{0:X}", u2) + "].";
+							else if (start_addr > stop_addr) {
+								s = error_intro + "ERROR - Invalid Address Range [Start 0x" + String.Format("{0:X}", start_addr) + " > Stop 0x" + String.Format("{0:X}", stop_addr) + "].";
 							}
 							else {
-								s = error_intro + "ERROR - Invalid Stop Address [Stop 0x" + String.Format("{0:X}", u2) + " > Max 0x" + String.Format("{0:X}", Program.B.Count-1) + "].";
+								s = error_intro + "ERROR - Invalid Stop Address [Stop 0x" + String.Format("{0:X}", stop_addr) + " > Max 0x" + String.Format("{0:X}", Program.B.Count-1) + "].";
 							}
 							Console.WriteLine(s);
 							LogManager.LogManager.Log("SCRIPT." + linenumber, s);
@@ -1006,7 +1005,7 @@ namespace iBurner
 							return false;
 						}
 						
-						s = error_intro + "Preparing to Program EEPROM [0x" + String.Format("{0:X}", u1) + "...0x" + String.Format("{0:X}", u2) + "].";
+						s = error_intro + "Preparing to Program EEPROM [0x" + String.Format("{0:X}", start_addr) + "...0x" + String.Format("{0:X}", stop_addr) + "].";
 						Console.WriteLine(s);
 						LogManager.LogManager.Log("SCRIPT." + linenumber, s);
 						EEPROMProgrammer DP = new EEPROMProgrammer(
@@ -1016,8 +1015,8 @@ namespace iBurner
 								eeprom_base_address,
 								eeprom,
 								serial_link_speed,
-								(int) u1,
-								(int) u2,
+								start_addr,
+								stop_addr,
 								EEPROMProgrammer.EEPROMOperation.Program,
 								retry,
 								Program.B
@@ -1090,20 +1089,20 @@ namespace iBurner
 						// Same argument order, full-range rule and bounds checks as PROGRAM.
 						s1 = (string) S.Pop();
 						s2 = (string) S.Pop();
-						u1 = Int32.Parse(s2, System.Globalization.NumberStyles.HexNumber);
-						u2 = Int32.Parse(s1, System.Globalization.NumberStyles.HexNumber);
+						start_addr = Int32.Parse(s2, System.Globalization.NumberStyles.HexNumber);
+						stop_addr = Int32.Parse(s1, System.Globalization.NumberStyles.HexNumber);
 						// A stop address of (0x0000, 0x0000) means end of address space
-						if (u1==0 && u2==0)
-							u2 = eeprom.size_total - 1;
-						if (u1 < 0 || u1 > u2 || u2 >= Program.B.Count) {
-							if (u1 < 0) {
-								s = error_intro + "ERROR - Invalid Start Address [0x" + String.Format("{0:X}", u1) + "].";
+						if (start_addr==0 && stop_addr==0)
+							stop_addr = eeprom.size_total - 1;
+						if (start_addr < 0 || start_addr > stop_addr || stop_addr >= Program.B.Count) {
+							if (start_addr < 0) {
+								s = error_intro + "ERROR - Invalid Start Address [0x" + String.Format("{0:X}", start_addr) + "].";
 							}
-							else if (u1 > u2) {
-								s = error_intro + "ERROR - Invalid Address Range [Start 0x" + String.Format("{0:X}", u1) + " > Stop 0x" + String.Format("{0:X}", u2) + "].";
+							else if (start_addr > stop_addr) {
+								s = error_intro + "ERROR - Invalid Address Range [Start 0x" + String.Format("{0:X}", start_addr) + " > Stop 0x" + String.Format("{0:X}", stop_addr) + "].";
 							}
 							else {
-								s = error_intro + "ERROR - Invalid Stop Address [Stop 0x" + String.Format("{0:X}", u2) + " > Max 0x" + String.Format("{0:X}", Program.B.Count-1) + "].";
+								s = error_intro + "ERROR - Invalid Stop Address [Stop 0x" + String.Format("{0:X}", stop_addr) + " > Max 0x" + String.Format("{0:X}", Program.B.Count-1) + "].";
 							}
 							Console.WriteLine(s);
 							LogManager.LogManager.Log("SCRIPT." + linenumber, s);
@@ -1157,7 +1156,7 @@ namespace iBurner
 					// A separate try block, so a failure while programming is reported apart from
 					// a failure while stamping the buffer.
 					try{
-						s = error_intro + "Preparing to Program EEPROM [0x" + String.Format("{0:X}", u1) + "...0x" + String.Format("{0:X}", u2) + "].";
+						s = error_intro + "Preparing to Program EEPROM [0x" + String.Format("{0:X}", start_addr) + "...0x" + String.Format("{0:X}", stop_addr) + "].";
 						Console.WriteLine(s);
 						LogManager.LogManager.Log("SCRIPT." + linenumber, s);
 						EEPROMProgrammer DP = new EEPROMProgrammer(
@@ -1167,8 +1166,8 @@ namespace iBurner
 								eeprom_base_address,
 								eeprom,
 								serial_link_speed,
-								(int) u1,
-								(int) u2,
+								start_addr,
+								stop_addr,
 								EEPROMProgrammer.EEPROMOperation.Program,
 								retry,
 								Program.B
