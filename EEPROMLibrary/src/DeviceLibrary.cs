@@ -262,8 +262,7 @@ namespace EEPROMLibrary
 				v/=1024;
 			}
 			
-			string s=v.ToString()+" "+unit;
-			return s;
+			return v.ToString()+" "+unit;
 		}
 		
 		public TextualDeviceDescription GetChip_Textual(string manufacturer, string chip)
@@ -335,7 +334,7 @@ namespace EEPROMLibrary
 							// empty entries remain.
 							if(L[a].ChildNodes.Count==0)
 							{
-								//remove this manifacturer too
+								//remove this manufacturer too
 								L[a].ParentNode.RemoveChild(L[a]);
 							}
 							

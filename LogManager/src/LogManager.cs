@@ -66,9 +66,7 @@ namespace LogManager
         static private string DetermineLogFilename()
         {
             // Log filename - "(Log Path)yyyyMMdd.log"
-            string filename = path + string.Format("{0:yyyyMMdd}.log", DateTime.Now);
-
-            return filename;
+            return path + string.Format("{0:yyyyMMdd}.log", DateTime.Now);
         }
 
         static private void LogManager_MessageLogged(string text)

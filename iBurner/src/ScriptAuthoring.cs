@@ -211,8 +211,7 @@ namespace iBurner
 		static private int HexToInt(string s)
 		{
 			// A string that is not valid hex makes Int32.Parse throw instead of returning a value.
-			int i = Int32.Parse(s, System.Globalization.NumberStyles.HexNumber);
-			return i;
+			return Int32.Parse(s, System.Globalization.NumberStyles.HexNumber);
 		}
 
 		/// <summary>
