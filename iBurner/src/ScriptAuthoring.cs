@@ -13,8 +13,8 @@ namespace iBurner
 		/// Create portion of script file to set program settings
 		/// </summary>
 		/// <param name="port">com port index</param>
-		/// <param name="haddress">iserver eeprom address</param>
-		/// <param name="eaddress">burner eeprom address</param>
+		/// <param name="haddress">iPort's own slave address</param>
+		/// <param name="eaddress">eeprom slave address</param>
 		/// <param name="baud">iport baud rate enumeration</param>
 		/// <param name="retry">burner retry value</param>
 		/// <param name="manufacturer">eeprom manufacturer</param>
